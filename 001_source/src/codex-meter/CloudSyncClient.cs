@@ -102,6 +102,15 @@ namespace CodexMeter
             }
         }
 
+        public string GetAccountSummary() { throw new NotImplementedException(); }
+        public string ExportAccountData() { throw new NotImplementedException(); }
+        public string DeleteAccountData() { throw new NotImplementedException(); }
+        public string RotateOwnerCredential() { throw new NotImplementedException(); }
+        public string RecoverOwnerCredential(string recoveryText) { throw new NotImplementedException(); }
+        public List<CloudDeviceInfo> GetDevices() { throw new NotImplementedException(); }
+        public string RevokeDevice(string deviceId) { throw new NotImplementedException(); }
+        public string GetOrCreateDeviceToken(string deviceId, string deviceName) { throw new NotImplementedException(); }
+
         private void LoadConfig()
         {
             try
@@ -136,6 +145,13 @@ namespace CodexMeter
             string message = exception.Message ?? "未知错误";
             return message.Length > 80 ? message.Substring(0, 80) : message;
         }
+    }
+
+    internal sealed class CloudDeviceInfo
+    {
+        public string DeviceId;
+        public string Name;
+        public string CreatedAt;
     }
 
     internal sealed class CloudflareTunnel : IDisposable
@@ -243,5 +259,9 @@ namespace CodexMeter
         public string FeishuSecret = "";
         public string LastPreheatDate = "";
         public string LastNightlyReportDate = "";
+        public string WeChatSendKey = "";
+        public int WeChatRemainingThreshold = 20;
+        public bool WeChatAlertEnabled;
+        public string WeChatApiBase = "https://sctapi.ftqq.com/";
     }
 }

@@ -98,6 +98,7 @@ namespace CodexMeter {
 
     public void Update(UsageSnapshot snapshot) { lock (_gate) _snapshot = snapshot; }
     public void SetCloudConfig(string url, string token) { lock (_gate) { _cloudUrl = url; _cloudToken = token; } }
+    public void SetCloudDeviceTokenProvider(Func<string, string, string> provider) { throw new NotImplementedException(); }
 
     private void ListenLoop() {
       while (_running) {

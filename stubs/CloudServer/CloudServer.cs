@@ -1,0 +1,7 @@
+namespace CloudServer
+{
+    public static class Program
+    {
+        public static void Main(string[] args) { }
+    }
+}
