@@ -29,6 +29,17 @@ namespace CodexMeter.Tests
         public string ClaudeHome { get { return Environment.GetEnvironmentVariable("CLAUDE_CONFIG_DIR"); } }
         public string DataFolder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CodexMeter"); } }
 
+        // The repo's stubs/ folder (stand-ins for Windows and Codex CLI commands), found above the test's output folder.
+        public static string StubsFolder
+        {
+            get
+            {
+                for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+                    if (File.Exists(Path.Combine(dir.FullName, "stubs", "cmd.exe"))) return Path.Combine(dir.FullName, "stubs");
+                throw new DirectoryNotFoundException("stubs/");
+            }
+        }
+
         public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
