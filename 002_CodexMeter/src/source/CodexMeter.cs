@@ -127,6 +127,7 @@ namespace CodexMeter
                 CachedInput = cacheCreation + cacheRead,
                 Output = output,
                 Reasoning = reasoning,
+                Total = uncachedInput + cacheCreation + cacheRead + output,
             };
         }
 
