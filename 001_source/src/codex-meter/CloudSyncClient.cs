@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -16,6 +17,7 @@ namespace CodexMeter
         private DateTime? _lastSuccess;
         private bool _syncing;
         private string _error;
+        private readonly Dictionary<string, string> _deviceTokens = new Dictionary<string, string>();
 
         public CloudSyncClient()
         {
@@ -102,21 +104,165 @@ namespace CodexMeter
             }
         }
 
-        public string GetAccountSummary() { throw new NotImplementedException(); }
-        public string ExportAccountData() { throw new NotImplementedException(); }
-        public string DeleteAccountData() { throw new NotImplementedException(); }
-        public string RotateOwnerCredential() { throw new NotImplementedException(); }
-        public string RecoverOwnerCredential(string recoveryText) { throw new NotImplementedException(); }
-        public List<CloudDeviceInfo> GetDevices() { throw new NotImplementedException(); }
-        public string RevokeDevice(string deviceId) { throw new NotImplementedException(); }
-        public string GetOrCreateDeviceToken(string deviceId, string deviceName) { throw new NotImplementedException(); }
+        public string GetAccountSummary()
+        {
+            Dictionary<string, object> account = Map(Send("GET", "/v1/account", null));
+            return "账号创建：" + (LocalTime(account, "createdAt") ?? "未知") +
+                   "\n最近同步：" + (LocalTime(account, "lastSyncAt") ?? "尚未同步") +
+                   "\n云端快照：" + Value(account, "snapshotCount") + " 份" +
+                   "\n授权设备：" + Value(account, "deviceCount") + " 台";
+        }
+
+        public string ExportAccountData()
+        {
+            return Send("GET", "/v1/account/export", null);
+        }
+
+        public string DeleteAccountData()
+        {
+            Dictionary<string, object> result = Map(Send("DELETE", "/v1/account/data", null));
+            return "已删除云端统计快照和 " + Value(result, "deleted") + " 条历史记录；电脑本地数据未删除。";
+        }
+
+        public string RotateOwnerCredential()
+        {
+            return SaveOwner(Endpoint, Map(Send("POST", "/v1/owner/rotate", new Dictionary<string, object>())));
+        }
+
+        public string RecoverOwnerCredential(string recoveryText)
+        {
+            Dictionary<string, object> file;
+            try { file = Map(recoveryText); }
+            catch (InvalidOperationException) { throw new InvalidOperationException("恢复文件格式不正确"); }
+            string endpoint = Value(file, "endpoint").TrimEnd('/');
+            string code = Value(file, "recoveryCode");
+            if (endpoint.Length == 0 || code.Length == 0) throw new InvalidOperationException("恢复文件缺少云端地址或恢复码");
+            var body = new Dictionary<string, object> { { "recoveryCode", code } };
+            return SaveOwner(endpoint, Map(Send(endpoint, null, "POST", "/v1/owner/recover", body)));
+        }
+
+        public List<CloudDeviceInfo> GetDevices()
+        {
+            var devices = new List<CloudDeviceInfo>();
+            foreach (object item in (object[])new JavaScriptSerializer().DeserializeObject(Send("GET", "/v1/devices", null)))
+            {
+                var device = (Dictionary<string, object>)item;
+                devices.Add(new CloudDeviceInfo { DeviceId = Value(device, "deviceId"), Name = Value(device, "name"), CreatedAt = LocalTime(device, "createdAt") });
+            }
+            return devices;
+        }
+
+        public string RevokeDevice(string deviceId)
+        {
+            Send("DELETE", "/v1/devices/" + Uri.EscapeDataString(deviceId ?? ""), null);
+            lock (_gate) _deviceTokens.Remove(deviceId ?? "");
+            return "已撤销该设备的云端访问权限。重新与电脑配对可再次授权。";
+        }
+
+        public string GetOrCreateDeviceToken(string deviceId, string deviceName)
+        {
+            if (string.IsNullOrWhiteSpace(deviceId)) throw new ArgumentException("缺少设备编号");
+            string token;
+            lock (_gate)
+                if (_deviceTokens.TryGetValue(deviceId, out token)) return token;
+            var body = new Dictionary<string, object> { { "deviceId", deviceId }, { "name", deviceName ?? "" } };
+            token = Value(Map(Send("POST", "/v1/devices", body)), "token");
+            if (token.Length == 0) throw new InvalidOperationException("云端未返回设备凭据");
+            lock (_gate) _deviceTokens[deviceId] = token;
+            return token;
+        }
+
+        // Saves the new owner token where LoadConfig reads it and returns the recovery file's text.
+        private string SaveOwner(string endpoint, Dictionary<string, object> result)
+        {
+            string token = Value(result, "token");
+            string code = Value(result, "recoveryCode");
+            if (token.Length == 0 || code.Length == 0) throw new InvalidOperationException("云端未返回新的主凭据");
+            var serializer = new JavaScriptSerializer();
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllText(ConfigPath, serializer.Serialize(new Dictionary<string, string> { { "endpoint", endpoint }, { "token", token } }), new UTF8Encoding(false));
+            lock (_gate) _deviceTokens.Clear();
+            Endpoint = endpoint;
+            Token = token;
+            return serializer.Serialize(new Dictionary<string, object> {
+                { "appName", "Token用量助手" }, { "endpoint", endpoint }, { "recoveryCode", code }, { "createdAt", DateTime.UtcNow.ToString("o") } });
+        }
+
+        private string Send(string method, string path, object body)
+        {
+            if (!IsConfigured) throw new InvalidOperationException("云端同步尚未配置");
+            return Send(Endpoint, Token, method, path, body);
+        }
+
+        // One request to the cloud; a non-2xx answer throws with the server's "error" text or "HTTP nnn".
+        private static string Send(string endpoint, string token, string method, string path, object body)
+        {
+            try
+            {
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint.TrimEnd('/') + path);
+                request.Method = method;
+                request.Timeout = 15000;
+                request.ReadWriteTimeout = 15000;
+                if (token != null) request.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
+                if (body != null)
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
+                    request.ContentType = "application/json; charset=utf-8";
+                    request.ContentLength = bytes.Length;
+                    using (Stream stream = request.GetRequestStream())
+                        stream.Write(bytes, 0, bytes.Length);
+                }
+                using (WebResponse response = request.GetResponse())
+                    return ReadText(response);
+            }
+            catch (WebException exception)
+            {
+                string message = null;
+                try { message = exception.Response == null ? null : Value(Map(ReadText(exception.Response)), "error"); }
+                catch (Exception) { }
+                throw new InvalidOperationException(string.IsNullOrEmpty(message) ? ShortError(exception) : message, exception);
+            }
+        }
+
+        private static string ReadText(WebResponse response)
+        {
+            using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                return reader.ReadToEnd();
+        }
+
+        private static Dictionary<string, object> Map(string json)
+        {
+            Dictionary<string, object> map = null;
+            try { map = new JavaScriptSerializer().DeserializeObject(json ?? "") as Dictionary<string, object>; }
+            catch (ArgumentException) { }
+            if (map == null) throw new InvalidOperationException("云端返回的内容无法识别");
+            return map;
+        }
+
+        private static string Value(Dictionary<string, object> map, string key)
+        {
+            object value;
+            return map != null && map.TryGetValue(key, out value) && value != null ? Convert.ToString(value, CultureInfo.InvariantCulture) : "";
+        }
+
+        private static string LocalTime(Dictionary<string, object> map, string key)
+        {
+            DateTime time;
+            return DateTime.TryParse(Value(map, key), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out time)
+                ? time.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : null;
+        }
+
+        private static string ConfigPath
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CodexMeter", "cloud-sync.json"); }
+        }
 
         private void LoadConfig()
         {
             try
             {
-                string path = Path.Combine(Environment.GetFolderPath(
-                    Environment.SpecialFolder.LocalApplicationData), "CodexMeter", "cloud-sync.json");
+                string path = ConfigPath;
                 if (!File.Exists(path)) return;
                 var values = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(
                     File.ReadAllText(path, Encoding.UTF8));

@@ -24,6 +24,7 @@ namespace CodexMeter {
     private UsageSnapshot _snapshot;
     private string _cloudUrl;
     private string _cloudToken;
+    private Func<string, string, string> _cloudDeviceTokenProvider;
 
     public MobileServer(int port) {
       _port = port;
@@ -98,7 +99,7 @@ namespace CodexMeter {
 
     public void Update(UsageSnapshot snapshot) { lock (_gate) _snapshot = snapshot; }
     public void SetCloudConfig(string url, string token) { lock (_gate) { _cloudUrl = url; _cloudToken = token; } }
-    public void SetCloudDeviceTokenProvider(Func<string, string, string> provider) { throw new NotImplementedException(); }
+    public void SetCloudDeviceTokenProvider(Func<string, string, string> provider) { lock (_gate) _cloudDeviceTokenProvider = provider; }
 
     private void ListenLoop() {
       while (_running) {
@@ -136,7 +137,7 @@ namespace CodexMeter {
             UsageSnapshot current;
             lock (_gate) current = _snapshot;
             if (current == null) { Reply(stream, 503, "application/json; charset=utf-8", "{\"error\":\"data is loading\"}"); return; }
-            Reply(stream, 200, "application/json; charset=utf-8", Serialize(current));
+            Reply(stream, 200, "application/json; charset=utf-8", Serialize(current, ReadQuery(uri.Query, "deviceId"), ReadQuery(uri.Query, "deviceName")));
             return;
           }
           ServeFile(stream, path);
@@ -156,12 +157,17 @@ namespace CodexMeter {
       Reply(stream, 200, type, body);
     }
 
-    private string Serialize(UsageSnapshot snapshot) {
+    private string Serialize(UsageSnapshot snapshot, string deviceId, string deviceName) {
       string cloudUrl;
       string cloudToken;
+      Func<string, string, string> provider;
       lock (_gate) {
         cloudUrl = _cloudUrl;
         cloudToken = _cloudToken;
+        provider = _cloudDeviceTokenProvider;
+      }
+      if (provider != null && !string.IsNullOrEmpty(deviceId)) {
+        try { cloudToken = provider(deviceId, deviceName); } catch { cloudToken = null; }
       }
       return SerializeSnapshot(snapshot, cloudUrl, cloudToken);
     }
