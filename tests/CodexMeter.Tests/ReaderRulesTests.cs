@@ -57,7 +57,7 @@ namespace CodexMeter.Tests
             }
         }
 
-        [Fact(Skip = "ClaudeCodeReader.ReadClaudeUsage leaves TokenUsage.Total at 0, so ParseFile skips every usage line (see report)")]
+        [Fact]
         public void ClaudeCodeFilesCountCacheAsInput()
         {
             using (TestEnvironment env = new TestEnvironment())
