@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CodexMeter.Tests
@@ -24,10 +25,17 @@ namespace CodexMeter.Tests
             _env.Dispose();
         }
 
+        // Refresh() calls TryRead on a worker thread with no synchronization context; do the same here.
         private static bool Read(out RateWindow primary, out RateWindow secondary, out string status)
         {
-            using (CodexAppServerClient client = new CodexAppServerClient())
-                return client.TryRead(out primary, out secondary, out status);
+            RateWindow p = null, s = null; string text = null;
+            bool ok = Task.Run(() =>
+            {
+                using (CodexAppServerClient client = new CodexAppServerClient())
+                    return client.TryRead(out p, out s, out text);
+            }).Result;
+            primary = p; secondary = s; status = text;
+            return ok;
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -15,6 +16,8 @@ namespace CodexMeter.Tests
 
         public TestEnvironment()
         {
+            // Under Mono, pipe and socket reads wait for pool threads; keep enough of them so none is starved.
+            ThreadPool.SetMinThreads(64, 64);
             Directory.CreateDirectory(Root);
             foreach (string name in new[] { "HOME", "XDG_DATA_HOME", "CODEX_HOME", "CLAUDE_CONFIG_DIR" })
             {
