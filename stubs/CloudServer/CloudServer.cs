@@ -78,6 +78,10 @@ namespace CloudServer
         private void Handle(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
+            // The phone page reads GET /v1/snapshot from another origin when the computer can't be reached.
+            context.Response.AddHeader("Access-Control-Allow-Origin", "*");
+            context.Response.AddHeader("Access-Control-Allow-Headers", "Authorization");
+            if (request.HttpMethod == "OPTIONS") { context.Response.StatusCode = 204; context.Response.Close(); return; }
             int status = 200;
             object result;
             try
