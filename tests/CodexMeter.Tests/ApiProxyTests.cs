@@ -53,7 +53,10 @@ namespace CodexMeter.Tests
                         try { context = listener.GetContext(); } catch { return; }
                         string path = context.Request.Url.AbsolutePath;
                         lock (seen) seen.Add(path + " " + context.Request.Headers["Authorization"] + " " + new StreamReader(context.Request.InputStream).ReadToEnd());
-                        byte[] body = Encoding.UTF8.GetBytes(Answer(path.StartsWith("/qw") ? "qwen-plus" : "deepseek-chat"));
+                        string answer = Answer(path.StartsWith("/qw") ? "qwen-plus" : "deepseek-chat");
+                        if (seen.Last().Contains("\"stream\":true")) answer = "data: {\"model\":\"deepseek-chat\",\"choices\":[{\"delta\":{\"content\":\"好\"}}],\"usage\":null}\n\n"
+                            + "data: " + answer + "\n\ndata: [DONE]\n\n";
+                        byte[] body = Encoding.UTF8.GetBytes(answer);
                         context.Response.ContentType = "application/json";
                         context.Response.OutputStream.Write(body, 0, body.Length);
                         context.Response.Close();
@@ -70,8 +73,12 @@ namespace CodexMeter.Tests
                 Assert.Equal(Answer("deepseek-chat"), byHeader.Body);
                 Assert.Equal(new[] { "/qw/v1/chat/completions Bearer sk-qw " + Ask, "/ds/v1/chat/completions Bearer sk-ds " + Ask }, seen);
 
-                Assert.Equal(2, File.ReadAllLines(Path.Combine(env.DataFolder, "api-proxy-usage.jsonl")).Length);
+                var streamed = Wire.Send(port, Chat, "X-Token-Provider: deepseek\r\n", Ask.Replace("}]}", "}],\"stream\":true}"));
+                Assert.StartsWith("data: ", streamed.Body);
+
+                Assert.Equal(3, File.ReadAllLines(Path.Combine(env.DataFolder, "api-proxy-usage.jsonl")).Length);
                 List<SessionUsage> sessions = new ApiProxyUsageReader().ReadSessions();
+                Assert.Equal(240, sessions.Single(s => s.AgentName == "DeepSeek").Total.Total);
                 Assert.Equal(new[] { "DeepSeek deepseek-chat", "通义千问 qwen-plus" }, sessions.Select(s => s.AgentName + " " + s.ModelName).OrderBy(s => s));
                 SessionUsage qwen = sessions.Single(s => s.AgentName == "通义千问");
                 Assert.Equal("API代理 · 通义千问", qwen.ProjectName);

@@ -58,7 +58,7 @@ namespace CodexMeter.Tests
         }
 
         [Fact]
-        public void ClaudeCodeFilesCountCacheAsInput()
+        public void ClaudeCodeFilesCountCacheAsInputAndSkipAHalfWrittenLine()
         {
             using (TestEnvironment env = new TestEnvironment())
             {
@@ -69,7 +69,8 @@ namespace CodexMeter.Tests
                 string ask = "{\"type\":\"user\",\"sessionId\":\"s1\",\"cwd\":\"/home/me/work/token-meter\",\"timestamp\":\"2025-05-01T10:00:00Z\",\"message\":{\"content\":\"hi\"}}";
                 File.WriteAllLines(Path.Combine(used, "s1.jsonl"), new[] { ask,
                     "{\"type\":\"assistant\",\"sessionId\":\"s1\",\"cwd\":\"/home/me/work/token-meter\",\"timestamp\":\"2025-05-01T10:00:05Z\",\"message\":{\"model\":\"claude-sonnet-4\","
-                    + "\"usage\":{\"input_tokens\":10,\"cache_creation_input_tokens\":200,\"cache_read_input_tokens\":3000,\"output_tokens\":50}}}" });
+                    + "\"usage\":{\"input_tokens\":10,\"cache_creation_input_tokens\":200,\"cache_read_input_tokens\":3000,\"output_tokens\":50}}}",
+                    "{\"type\":\"assistant\",\"message\":{\"usage\":{\"input_tok" });
                 File.WriteAllLines(Path.Combine(unused, "s2.jsonl"), new[] { ask.Replace("s1", "s2") });
 
                 SessionUsage session = Assert.Single(new ClaudeCodeReader().ReadSessions());

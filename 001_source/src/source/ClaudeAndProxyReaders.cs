@@ -86,7 +86,10 @@ namespace CodexMeter
                 while ((line = reader.ReadLine()) != null)
                 {
                     if (line.IndexOf("usage", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                    var map = serializer.DeserializeObject(line) as Dictionary<string, object>;
+                    Dictionary<string, object> map;
+                    try { map = serializer.DeserializeObject(line) as Dictionary<string, object>; }
+                    catch (ArgumentException) { continue; }
+                    catch (InvalidOperationException) { continue; }
                     if (map == null) continue;
                     var ts = ReadTimestamp(map, "timestamp") ?? ReadTimestamp(map, "created_at") ?? DateTime.Now;
                     var sid = ReadString(map, "sessionId");
@@ -122,7 +125,7 @@ namespace CodexMeter
             long cacheRead = ReadLong(usage, "cache_read_input_tokens");
             long output = ReadLong(usage, "output_tokens");
             long thinking = ReadLong(usage, "thinking_tokens") + ReadLong(usage, "reasoning_tokens");
-            return new TokenUsage { Input = input + cacheCreation + cacheRead, CachedInput = cacheCreation + cacheRead, Output = output, Reasoning = thinking };
+            return new TokenUsage { Input = input + cacheCreation + cacheRead, CachedInput = cacheCreation + cacheRead, Output = output, Reasoning = thinking, Total = input + cacheCreation + cacheRead + output };
         }
         private static string ProjectNameFromPath(string path)
         {

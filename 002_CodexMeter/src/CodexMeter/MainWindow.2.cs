@@ -162,8 +162,8 @@ namespace CodexMeter
                     dialog.Filter = "JSON 文件 (*.json)|*.json";
                     if (dialog.ShowDialog(this) == true)
                     {
-                        File.WriteAllText(dialog.FileName, json, new UTF8Encoding(false));
-                        MessageBox.Show("导出完成：\n" + dialog.FileName, "Token用量助手");
+                        try { File.WriteAllText(dialog.FileName, json, new UTF8Encoding(false)); MessageBox.Show("导出完成：\n" + dialog.FileName, "Token用量助手"); }
+                        catch (Exception ex) { MessageBox.Show("导出失败：" + ex.Message, "Token用量助手"); }
                     }
                 });
             };
@@ -195,12 +195,14 @@ namespace CodexMeter
                 try
                 {
                     string package = _cloud.RotateOwnerCredential();
-                    File.WriteAllText(path, package, new UTF8Encoding(false));
+                    string saved = "恢复文件已保存到：\n" + path + "\n\n请妥善保管，不要发送给他人。";
+                    try { File.WriteAllText(path, package, new UTF8Encoding(false)); }
+                    catch (Exception ex) { saved = "但恢复文件未能保存（" + ex.Message + "）。请按 Ctrl+C 复制本提示，妥善保存以下恢复内容，不要发送给他人：\n" + package; }
                     Dispatcher.BeginInvoke(new Action(delegate
                     {
                         source.IsEnabled = true;
                         _mobile.SetCloudConfig(_cloud.Endpoint, _cloud.Token);
-                        MessageBox.Show("主凭据已更换，旧主凭据已失效。\n\n恢复文件已保存到：\n" + path + "\n\n请妥善保管，不要发送给他人。", "账号安全");
+                        MessageBox.Show("主凭据已更换，旧主凭据已失效。\n\n" + saved, "账号安全");
                     }));
                 }
                 catch (Exception ex)
@@ -238,12 +240,14 @@ namespace CodexMeter
                 try
                 {
                     string newPackage = _cloud.RecoverOwnerCredential(recoveryPackage);
-                    File.WriteAllText(path, newPackage, new UTF8Encoding(false));
+                    string saved = "恢复文件也已更新，旧恢复码不能再次使用。";
+                    try { File.WriteAllText(path, newPackage, new UTF8Encoding(false)); }
+                    catch (Exception ex) { saved = "旧恢复码已失效，但新恢复码未能写回恢复文件（" + ex.Message + "）。请按 Ctrl+C 复制本提示，妥善保存以下恢复内容：\n" + newPackage; }
                     Dispatcher.BeginInvoke(new Action(delegate
                     {
                         source.IsEnabled = true;
                         _mobile.SetCloudConfig(_cloud.Endpoint, _cloud.Token);
-                        MessageBox.Show("云端账号已恢复，新主凭据已保存到本机。\n恢复文件也已更新，旧恢复码不能再次使用。", "账号安全");
+                        MessageBox.Show("云端账号已恢复，新主凭据已保存到本机。\n" + saved, "账号安全");
                     }));
                 }
                 catch (Exception ex)

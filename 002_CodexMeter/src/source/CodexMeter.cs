@@ -82,7 +82,10 @@ namespace CodexMeter
                 while ((line = reader.ReadLine()) != null)
                 {
                     if (line.IndexOf("usage", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                    Dictionary<string, object> obj = serializer.DeserializeObject(line) as Dictionary<string, object>;
+                    Dictionary<string, object> obj;
+                    try { obj = serializer.DeserializeObject(line) as Dictionary<string, object>; }
+                    catch (ArgumentException) { continue; }
+                    catch (InvalidOperationException) { continue; }
                     if (obj == null) continue;
                     DateTime ts = ReadTimestamp(obj, "timestamp") ?? ReadTimestamp(obj, "created_at") ?? DateTime.Now;
                     string sessionId = ReadString(obj, "sessionId");

@@ -197,6 +197,18 @@ namespace CodexMeter
                 string responseText = Encoding.UTF8.GetString(responseBytes);
                 if (responseText.IndexOf("\"usage\"", StringComparison.OrdinalIgnoreCase) < 0) return;
                 var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 64 };
+                if (responseText.TrimStart().StartsWith("data:", StringComparison.Ordinal))
+                {
+                    // 流式响应（text/event-stream）：用量在最后一个 usage 不为空的 data 事件里。
+                    string[] events = responseText.Split('\n');
+                    for (int i = events.Length - 1; i >= 0; i--)
+                    {
+                        string data = events[i].Trim();
+                        if (!data.StartsWith("data:", StringComparison.Ordinal) || data.IndexOf("\"usage\"", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                        responseText = data.Substring(5);
+                        if (ReadMap(serializer.DeserializeObject(responseText) as Dictionary<string, object>, "usage") != null) break;
+                    }
+                }
                 var root = serializer.DeserializeObject(responseText) as Dictionary<string, object>;
                 if (root == null) return;
                 var usageMap = ReadMap(root, "usage");
