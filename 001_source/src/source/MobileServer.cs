@@ -148,7 +148,7 @@ namespace CodexMeter {
     private void ServeFile(Stream stream, string path) {
       string relative = path == "/" ? "index.html" : path.TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
       if (relative.IndexOf("..", StringComparison.Ordinal) >= 0) { Reply(stream, 404, "text/plain", "Not found"); return; }
-      string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mobile")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+      string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mobile")) + Path.DirectorySeparatorChar;
       string file = Path.GetFullPath(Path.Combine(root, relative));
       if (!file.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !File.Exists(file)) { Reply(stream, 404, "text/plain; charset=utf-8", "Not found"); return; }
       string extension = Path.GetExtension(file).ToLowerInvariant();
