@@ -303,10 +303,10 @@ namespace CodexMeter
             }
 
             int bodyStart = headerEnd + 4;
-            int alreadyBody = all.Length - bodyStart;
+            int bufferedBodyLength = all.Length - bodyStart;
             if (request.ContentLength > 0)
             {
-                int offset = Math.Min(alreadyBody, request.ContentLength);
+                int offset = Math.Min(bufferedBodyLength, request.ContentLength);
                 using (MemoryStream body = new MemoryStream())
                 {
                     if (offset > 0) body.Write(all, bodyStart, offset);
@@ -552,9 +552,8 @@ namespace CodexMeter
 
             public ProviderConfig ResolveProvider(LocalRequest request)
             {
-                string forced = "";
-                string headerProvider;
-                if (request.Headers.TryGetValue("X-Token-Provider", out headerProvider)) forced = headerProvider;
+                string forced;
+                request.Headers.TryGetValue("X-Token-Provider", out forced);
                 if (!string.IsNullOrWhiteSpace(forced))
                 {
                     foreach (ProviderConfig provider in Providers)

@@ -332,8 +332,8 @@ namespace CodexMeter
             TimeSpan at;
             bool valid = TryTime(time, out at);
             string wanted = enabled && valid ? time : "";
-            string done;
-            if (!force && _scheduled.TryGetValue(task, out done) && done == wanted) return null;
+            string scheduledTime;
+            if (!force && _scheduled.TryGetValue(task, out scheduledTime) && scheduledTime == wanted) return null;
             _scheduled[task] = wanted;
             try
             {

@@ -443,15 +443,15 @@ namespace CodexMeter
         static string PrettyJson(string compact)
         {
             StringBuilder sb = new StringBuilder();
-            int indent = 0; bool quote = false;
+            int indent = 0; bool inString = false;
             for (int i = 0; i < compact.Length; i++)
             {
                 char ch = compact[i];
-                if (ch == '"' && (i == 0 || compact[i - 1] != '\\')) quote = !quote;
-                if (!quote && (ch == '{' || ch == '[')) { sb.Append(ch).AppendLine(); indent++; sb.Append(new string(' ', indent * 2)); continue; }
-                if (!quote && (ch == '}' || ch == ']')) { sb.AppendLine(); indent--; sb.Append(new string(' ', Math.Max(0, indent) * 2)).Append(ch); continue; }
-                if (!quote && ch == ',') { sb.Append(ch).AppendLine(); sb.Append(new string(' ', indent * 2)); continue; }
-                if (!quote && ch == ':') { sb.Append(": "); continue; }
+                if (ch == '"' && (i == 0 || compact[i - 1] != '\\')) inString = !inString;
+                if (!inString && (ch == '{' || ch == '[')) { sb.Append(ch).AppendLine(); indent++; sb.Append(new string(' ', indent * 2)); continue; }
+                if (!inString && (ch == '}' || ch == ']')) { sb.AppendLine(); indent--; sb.Append(new string(' ', Math.Max(0, indent) * 2)).Append(ch); continue; }
+                if (!inString && ch == ',') { sb.Append(ch).AppendLine(); sb.Append(new string(' ', indent * 2)); continue; }
+                if (!inString && ch == ':') { sb.Append(": "); continue; }
                 sb.Append(ch);
             }
             return sb.ToString();

@@ -67,15 +67,15 @@ namespace CodexMeter
 
             DateTime today = snapshot.GeneratedAt.Date;
             var todays = sessions.SelectMany(s => s.Events.Where(e => e.Timestamp.Date == today).Select(e => new { Session = s, Event = e })).ToList();
-            StringComparer names = StringComparer.CurrentCultureIgnoreCase;
+            StringComparer nameComparer = StringComparer.CurrentCultureIgnoreCase;
             snapshot.Sessions = sessions.OrderByDescending(s => s.UpdatedAt).ToList();
             snapshot.Total = Sum(sessions.Select(s => s.Total));
             snapshot.Today = Sum(todays.Select(x => x.Event.Increment));
             snapshot.Daily = sessions.SelectMany(s => s.Events).GroupBy(e => e.Timestamp.Date).OrderBy(g => g.Key)
                 .Select(g => new DailyUsage { Day = g.Key, Usage = Sum(g.Select(e => e.Increment)) }).ToList();
-            snapshot.Projects = sessions.GroupBy(s => s.ProjectName, names)
+            snapshot.Projects = sessions.GroupBy(s => s.ProjectName, nameComparer)
                 .Select(g => new ProjectUsage { Name = g.Key, Usage = Sum(g.Select(s => s.Total)) }).OrderByDescending(p => p.Usage.Total).ToList();
-            snapshot.TodayProjects = todays.GroupBy(x => x.Session.ProjectName, names)
+            snapshot.TodayProjects = todays.GroupBy(x => x.Session.ProjectName, nameComparer)
                 .Select(g => new ProjectUsage { Name = g.Key, Usage = Sum(g.Select(x => x.Event.Increment)) })
                 .Where(p => p.Usage.Total > 0).OrderByDescending(p => p.Usage.Total).ToList();
             snapshot.Agents = sessions.GroupBy(s => s.AgentName).Select(g => new AgentUsage
@@ -88,12 +88,12 @@ namespace CodexMeter
                 LastUpdatedAt = g.Max(s => s.UpdatedAt)
             }).OrderByDescending(a => a.Total.Total).ToList();
 
-            ParsedFile limits = cache.Values.Where(f => f.Limits != null).OrderByDescending(f => f.LimitsAt).FirstOrDefault();
-            if (limits != null)
+            ParsedFile newestLimitsFile = cache.Values.Where(f => f.Limits != null).OrderByDescending(f => f.LimitsAt).FirstOrDefault();
+            if (newestLimitsFile != null)
             {
-                snapshot.PrimaryLimit = ReadWindow(Map(limits.Limits, "primary"), limits.LimitsAt, codexEvents, snapshot.GeneratedAt);
-                snapshot.SecondaryLimit = ReadWindow(Map(limits.Limits, "secondary"), limits.LimitsAt, codexEvents, snapshot.GeneratedAt);
-                snapshot.LimitObservedAt = limits.LimitsAt;
+                snapshot.PrimaryLimit = ReadWindow(Map(newestLimitsFile.Limits, "primary"), newestLimitsFile.LimitsAt, codexEvents, snapshot.GeneratedAt);
+                snapshot.SecondaryLimit = ReadWindow(Map(newestLimitsFile.Limits, "secondary"), newestLimitsFile.LimitsAt, codexEvents, snapshot.GeneratedAt);
+                snapshot.LimitObservedAt = newestLimitsFile.LimitsAt;
             }
             return snapshot;
         }

@@ -111,9 +111,9 @@ namespace CodexMeter {
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(145) });
             grid.ColumnDefinitions.Add(new ColumnDefinition());
             grid.Children.Add(new TextBlock { Text = label, FontWeight = FontWeights.SemiBold });
-            var value_text = new TextBlock { Text = value, Foreground = Muted, TextWrapping = TextWrapping.Wrap };
-            Grid.SetColumn(value_text, 1);
-            grid.Children.Add(value_text);
+            var valueText = new TextBlock { Text = value, Foreground = Muted, TextWrapping = TextWrapping.Wrap };
+            Grid.SetColumn(valueText, 1);
+            grid.Children.Add(valueText);
             return grid;
         }
 

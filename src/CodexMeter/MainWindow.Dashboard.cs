@@ -42,8 +42,8 @@ internal sealed partial class MainWindow : Window {
    foreach(ProjectUsage item in items){double v=EstimateUsd(item.Usage);lines.Add(rank+","+CsvCell(ProjectNameFormatter.Display(item.Name))+","+item.Usage.Total+","+item.Usage.Input+","+item.Usage.CachedInput+","+item.Usage.Output+","+v.ToString("0.00",CultureInfo.InvariantCulture)+","+(v*UsdToCny).ToString("0.00",CultureInfo.InvariantCulture));rank++;}
    return string.Join(Environment.NewLine,lines.ToArray());
   }
-  StringBuilder sb=new StringBuilder(); sb.AppendLine("Token用量助手 · "+CostRangeTitle(range)+"项目成本报表"); sb.AppendLine("总消耗："+Number(total.Total)+" Token"); sb.AppendLine("API 等价价值：$"+usd.ToString("N2",CultureInfo.InvariantCulture)+" / ¥"+(usd*UsdToCny).ToString("N2",CultureInfo.GetCultureInfo("zh-CN"))); sb.AppendLine("说明：按 GPT-5.5 标准 API 单价估算，不代表实际账单。"); sb.AppendLine(); int rank2=1;
-  foreach(ProjectUsage item in items.Take(10)){double v=EstimateUsd(item.Usage);sb.AppendLine(rank2+". "+ProjectNameFormatter.Display(item.Name)+"："+Number(item.Usage.Total)+" Token，$"+v.ToString("N2",CultureInfo.InvariantCulture)+" / ¥"+(v*UsdToCny).ToString("N2",CultureInfo.GetCultureInfo("zh-CN")));rank2++;}
+  StringBuilder sb=new StringBuilder(); sb.AppendLine("Token用量助手 · "+CostRangeTitle(range)+"项目成本报表"); sb.AppendLine("总消耗："+Number(total.Total)+" Token"); sb.AppendLine("API 等价价值：$"+usd.ToString("N2",CultureInfo.InvariantCulture)+" / ¥"+(usd*UsdToCny).ToString("N2",CultureInfo.GetCultureInfo("zh-CN"))); sb.AppendLine("说明：按 GPT-5.5 标准 API 单价估算，不代表实际账单。"); sb.AppendLine(); int listRank=1;
+  foreach(ProjectUsage item in items.Take(10)){double v=EstimateUsd(item.Usage);sb.AppendLine(listRank+". "+ProjectNameFormatter.Display(item.Name)+"："+Number(item.Usage.Total)+" Token，$"+v.ToString("N2",CultureInfo.InvariantCulture)+" / ¥"+(v*UsdToCny).ToString("N2",CultureInfo.GetCultureInfo("zh-CN")));listRank++;}
   if(items.Count==0)sb.AppendLine("暂无项目数据。"); return sb.ToString();
  }
  static string CsvCell(string value){if(value==null)value=""; return "\""+value.Replace("\"","\"\"")+"\"";}
@@ -90,7 +90,7 @@ internal sealed partial class MainWindow : Window {
   StackPanel p=new StackPanel{Margin=new Thickness(28,0,0,0),VerticalAlignment=VerticalAlignment.Center}; p.Children.Add(new TextBlock{Text=label,Foreground=Muted,FontSize=12}); p.Children.Add(new TextBlock{Text=value,FontSize=24,FontWeight=FontWeights.Bold,Margin=new Thickness(0,2,0,0)}); p.Children.Add(new TextBlock{Text=hint,Foreground=Muted,FontSize=10,Margin=new Thickness(0,2,0,0)}); return p;
  }
  static double EstimateUsd(TokenUsage usage){
-  if(usage==null)return 0; long cached=Math.Max(0,Math.Min(usage.Input,usage.CachedInput)); long ordinaryInput=Math.Max(0,usage.Input-cached); return ordinaryInput/1000000.0*5.0+cached/1000000.0*0.5+Math.Max(0,usage.Output)/1000000.0*OutputUsdPerMillion;
+  if(usage==null)return 0; long cached=Math.Max(0,Math.Min(usage.Input,usage.CachedInput)); long ordinaryInput=Math.Max(0,usage.Input-cached); return ordinaryInput/1000000.0*InputUsdPerMillion+cached/1000000.0*CachedInputUsdPerMillion+Math.Max(0,usage.Output)/1000000.0*OutputUsdPerMillion;
  }
  UIElement Projects(){
   StackPanel p=new StackPanel(); p.Children.Add(SectionTitle("工作文件夹消耗排行")); p.Children.Add(Hint("名称已自动美化；鼠标停留可查看原始文件夹名。")); List<ProjectUsage> rows=_data.Projects.Take(6).ToList(); long max=rows.Count==0?1:Math.Max(1,rows[0].Usage.Total);

@@ -9,7 +9,6 @@ using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using WpfOrientation = System.Windows.Controls.Orientation;
 
 namespace CodexMeter
 {
@@ -26,7 +25,7 @@ namespace CodexMeter
                 string androidVersion = ReadMapString(map, "androidVersion");
                 string releaseDate = ReadMapString(map, "releaseDate");
                 string downloadUrl = ReadMapString(map, "downloadUrl");
-                int compare = CompareVersion(windowsVersion, "1.49.0");
+                int compare = CompareVersion(windowsVersion, WindowsVersion);
 
                 if (compare > 0)
                 {
@@ -55,10 +54,10 @@ namespace CodexMeter
         private static string DownloadText(string url)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
-            request.UserAgent = "TokenUsageAssistant/1.49.0";
+            request.UserAgent = "TokenUsageAssistant/" + WindowsVersion;
             request.Timeout = 8000;
             request.ReadWriteTimeout = 8000;
-            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var response = request.GetResponse())
             using (var stream = response.GetResponseStream())
             using (var reader = new StreamReader(stream, Encoding.UTF8))
             {
@@ -123,13 +122,13 @@ namespace CodexMeter
             bool mobileReady = _mobile.IsRunning;
             bool cloudReady = _cloud.IsConfigured;
             bool feishuReady = _automation.FeishuConfigured;
-            int providerReady = EnabledApiProviderCount();
+            int enabledProviderCount = EnabledApiProviderCount();
 
             p.Children.Add(GuideStep("1", "查看 Codex 用量", "确认今日 Token、累计输入/输出、会话明细能正常显示。这是最核心功能。", hasData ? "已读取到 " + _data.Sessions.Count + " 个会话" : "暂未读取到会话，先打开 Codex 使用一次再刷新", hasData, 0, "查看概览"));
             p.Children.Add(GuideStep("2", "查看价值分析", "用今日、近7天、本月、历史累计理解 Token 的 API 等价价值。", _data != null && _data.Total.Total > 0 ? "可查看，累计 " + Number(_data.Total.Total) + " Token" : "等待产生更多用量后更有参考价值", _data != null && _data.Total.Total > 0, 2, "查看价值"));
             p.Children.Add(GuideStep("3", "手机端与云同步", "手机端优先连电脑；电脑不在线时读取云端最后一次同步快照。", cloudReady ? "云同步已配置；手机端服务" + (mobileReady ? "已启动" : "未启动") : "可稍后配置；不影响电脑端统计", cloudReady || mobileReady, 5, "去设置"));
             p.Children.Add(GuideStep("4", "飞书晚报和工作预热", "可在晚上自动推送今日消耗，也可在上班前打开 Codex 检查额度。", feishuReady ? "飞书已配置" : "可选功能，暂未配置", feishuReady, 5, "去设置"));
-            p.Children.Add(GuideStep("5", "可选接入其他服务商", "DeepSeek、通义千问、豆包用于统计其他 Agent 通过本地代理产生的 API Token。", providerReady > 0 ? "已启用 " + providerReady + " 个服务商" : "可稍后配置；不影响 Codex 统计", providerReady > 0, 4, "去数据源"));
+            p.Children.Add(GuideStep("5", "可选接入其他服务商", "DeepSeek、通义千问、豆包用于统计其他 Agent 通过本地代理产生的 API Token。", enabledProviderCount > 0 ? "已启用 " + enabledProviderCount + " 个服务商" : "可稍后配置；不影响 Codex 统计", enabledProviderCount > 0, 4, "去数据源"));
             p.Children.Add(GuideStep("6", "遇到问题先看诊断中心", "诊断中心会汇总本地代理、手机端、云同步、飞书、服务商配置状态。", "建议每次发新版或出问题时先看这里", true, 7, "开始诊断"));
             return page;
         }
@@ -142,7 +141,7 @@ namespace CodexMeter
 
             bool hasData = _data != null && (_data.Sessions.Count > 0 || _data.Total.Total > 0);
             bool dataFresh = _data != null && (DateTime.Now - _data.GeneratedAt).TotalMinutes < 3;
-            int providerReady = EnabledApiProviderCount();
+            int enabledProviderCount = EnabledApiProviderCount();
             int warnings = 0;
             if (!hasData) warnings++;
             if (!_apiProxy.IsRunning) warnings++;
@@ -179,7 +178,7 @@ namespace CodexMeter
             sOptional.Children.Add(DiagnosticRow("云同步", _cloud.IsConfigured ? "正常" : "可选未配置", _cloud.IsConfigured ? Paint("#16A36A") : Paint("#6D5CE7"), _cloud.StatusText, 5));
             sOptional.Children.Add(DiagnosticRow("飞书推送", _automation.FeishuConfigured ? "正常" : "可选未配置", _automation.FeishuConfigured ? Paint("#16A36A") : Paint("#6D5CE7"), _automation.FeishuConfigured ? "Webhook 已配置；" + _automation.StatusText : "未配置飞书 Webhook。需要晚报时再配置。", 5));
             sOptional.Children.Add(DiagnosticRow("工作预热/晚报", _automation.Settings.PreheatEnabled || _automation.Settings.NightlyReportEnabled ? "已启用" : "可选未启用", _automation.Settings.PreheatEnabled || _automation.Settings.NightlyReportEnabled ? Paint("#16A36A") : Paint("#6D5CE7"), "预热：" + (_automation.Settings.PreheatEnabled ? _automation.Settings.PreheatTime : "未启用") + "；晚报：" + (_automation.Settings.NightlyReportEnabled ? _automation.Settings.NightlyReportTime : "未启用"), 5));
-            sOptional.Children.Add(DiagnosticRow("外部服务商", providerReady > 0 ? "已配置" : "可选未配置", providerReady > 0 ? Paint("#16A36A") : Paint("#6D5CE7"), providerReady > 0 ? "已启用 " + providerReady + " 个服务商；可用保存并测试验证。" : "DeepSeek、千问、豆包都可以稍后配置，不影响 Codex。", 4));
+            sOptional.Children.Add(DiagnosticRow("外部服务商", enabledProviderCount > 0 ? "已配置" : "可选未配置", enabledProviderCount > 0 ? Paint("#16A36A") : Paint("#6D5CE7"), enabledProviderCount > 0 ? "已启用 " + enabledProviderCount + " 个服务商；可用保存并测试验证。" : "DeepSeek、千问、豆包都可以稍后配置，不影响 Codex。", 4));
             optional.Child = sOptional;
             p.Children.Add(optional);
 
@@ -273,7 +272,7 @@ namespace CodexMeter
             StackPanel head = new StackPanel();
             head.Children.Add(SectionTitle(CostRangeTitle(_costRange) + "项目成本总览"));
             head.Children.Add(Hint("用于回答：哪个项目最耗 Token、等价 API 成本多少、是否值得复盘。"));
-            StackPanel tabs = new StackPanel { Orientation = WpfOrientation.Horizontal, Margin = new Thickness(0, 10, 0, 6) };
+            StackPanel tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 6) };
             tabs.Children.Add(CostTabButton("今日", 0));
             tabs.Children.Add(CostTabButton("近7天", 1));
             tabs.Children.Add(CostTabButton("本月", 2));
@@ -296,7 +295,7 @@ namespace CodexMeter
             StackPanel actionPanel = new StackPanel();
             actionPanel.Children.Add(SectionTitle("导出与汇报"));
             actionPanel.Children.Add(Hint("先提供轻量复制能力：可直接粘贴到飞书、微信、文档或表格。后续再做真正 Excel/PDF 导出。"));
-            WrapPanel actionRow = new WrapPanel { Orientation = WpfOrientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
+            WrapPanel actionRow = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
             Button copySummary = SmallActionButton("复制报表摘要", true);
             copySummary.Click += (_, __) => { Clipboard.SetText(ProjectReportText(items, _costRange, false)); MessageBox.Show("已复制项目成本摘要。", "Token用量助手"); };
             actionRow.Children.Add(copySummary);
@@ -340,10 +339,10 @@ namespace CodexMeter
             }
             else
             {
-                foreach (string[] a in alerts)
+                foreach (string[] alert in alerts)
                 {
-                    Brush color = a[0] == "high" ? Paint("#DC2626") : a[0] == "medium" ? Paint("#D97706") : Paint("#6D5CE7");
-                    p.Children.Add(DiagnosticRow(a[1], a[2], color, a[3], 7));
+                    Brush color = alert[0] == "high" ? Paint("#DC2626") : alert[0] == "medium" ? Paint("#D97706") : Paint("#6D5CE7");
+                    p.Children.Add(DiagnosticRow(alert[1], alert[2], color, alert[3], 7));
                 }
             }
             c.Child = p;

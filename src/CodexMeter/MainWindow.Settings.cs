@@ -44,8 +44,8 @@ namespace CodexMeter
             priceCard.Child = price;
             panel.Children.Add(priceCard);
 
-            var mobile = Card(new Thickness(0, 18, 0, 0));
-            mobile.Padding = new Thickness(20);
+            var mobileCard = Card(new Thickness(0, 18, 0, 0));
+            mobileCard.Padding = new Thickness(20);
             var mobilePanel = new StackPanel();
             mobilePanel.Children.Add(SectionTitle("手机端连接"));
             mobilePanel.Children.Add(Hint("手机与电脑连接同一个 Wi-Fi，然后在手机浏览器打开下面地址。"));
@@ -53,8 +53,8 @@ namespace CodexMeter
             mobilePanel.Children.Add(Setting("6 位配对码", _mobile.PairingCode));
             mobilePanel.Children.Add(Setting("服务状态", _mobile.IsRunning ? "已启动" : "启动失败：" + _mobile.ErrorMessage));
             mobilePanel.Children.Add(Hint("第一次访问时，Windows 可能询问防火墙权限，只允许专用网络即可。"));
-            mobile.Child = mobilePanel;
-            panel.Children.Add(mobile);
+            mobileCard.Child = mobilePanel;
+            panel.Children.Add(mobileCard);
 
             var cloudCard = Card(new Thickness(0, 18, 0, 0));
             cloudCard.Padding = new Thickness(20);
@@ -307,7 +307,6 @@ namespace CodexMeter
             {
                 foreach (CloudDeviceInfo device in devices)
                 {
-                    CloudDeviceInfo current = device;
                     Border row = new Border { Background = CardBg, BorderBrush = Line, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(14), Margin = new Thickness(0, 10, 0, 0) };
                     DockPanel line = new DockPanel();
                     Button revoke = SmallActionButton("撤销设备", false);
@@ -315,17 +314,17 @@ namespace CodexMeter
                     DockPanel.SetDock(revoke, Dock.Right);
                     line.Children.Add(revoke);
                     StackPanel text = new StackPanel();
-                    text.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(current.Name) ? "Android 手机" : current.Name, FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Text });
-                    text.Children.Add(new TextBlock { Text = "设备编号：" + current.DeviceId + "\n授权时间：" + (string.IsNullOrWhiteSpace(current.CreatedAt) ? "未知" : current.CreatedAt), Margin = new Thickness(0, 5, 12, 0), FontSize = 12, Foreground = Muted, TextWrapping = TextWrapping.Wrap });
+                    text.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(device.Name) ? "Android 手机" : device.Name, FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Text });
+                    text.Children.Add(new TextBlock { Text = "设备编号：" + device.DeviceId + "\n授权时间：" + (string.IsNullOrWhiteSpace(device.CreatedAt) ? "未知" : device.CreatedAt), Margin = new Thickness(0, 5, 12, 0), FontSize = 12, Foreground = Muted, TextWrapping = TextWrapping.Wrap });
                     line.Children.Add(text);
                     row.Child = line;
                     panel.Children.Add(row);
                     revoke.Click += delegate {
-                        if (MessageBox.Show("撤销“" + (current.Name ?? current.DeviceId) + "”的云端访问权限？", "确认撤销设备", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+                        if (MessageBox.Show("撤销“" + (device.Name ?? device.DeviceId) + "”的云端访问权限？", "确认撤销设备", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
                         revoke.IsEnabled = false;
                         ThreadPool.QueueUserWorkItem(delegate {
                             try {
-                                string message = _cloud.RevokeDevice(current.DeviceId);
+                                string message = _cloud.RevokeDevice(device.DeviceId);
                                 Dispatcher.BeginInvoke(new Action(delegate { panel.Children.Remove(row); MessageBox.Show(message, "授权设备"); }));
                             } catch (Exception ex) { Dispatcher.BeginInvoke(new Action(delegate { revoke.IsEnabled = true; MessageBox.Show("撤销失败：" + ex.Message, "授权设备"); })); }
                         });

@@ -120,14 +120,14 @@ namespace CodexMeter {
         try {
       client.ReceiveTimeout = 5000;
       client.SendTimeout = 5000;
-          string request;
+          string requestLine;
           using (StreamReader reader = new StreamReader(stream, Encoding.ASCII, false, 4096, true)) {
-            request = reader.ReadLine();
+            requestLine = reader.ReadLine();
             string line;
             do { line = reader.ReadLine(); } while (!string.IsNullOrEmpty(line));
           }
-          if (string.IsNullOrWhiteSpace(request)) return;
-          string[] parts = request.Split(' ');
+          if (string.IsNullOrWhiteSpace(requestLine)) return;
+          string[] parts = requestLine.Split(' ');
           if (parts.Length < 2 || parts[0] != "GET") { Reply(stream, 405, "text/plain; charset=utf-8", "Method not allowed"); return; }
           Uri uri = new Uri("http://local" + parts[1]);
           string path = uri.AbsolutePath;

@@ -39,8 +39,7 @@ namespace CodexMeter
                         if (!task.Wait(wait)) break;
                         string line = task.Result;
                         if (string.IsNullOrWhiteSpace(line)) continue;
-                        object parsed = _json.DeserializeObject(line);
-                        var message = parsed as Dictionary<string, object>;
+                        var message = _json.DeserializeObject(line) as Dictionary<string, object>;
                         if (message == null || !message.ContainsKey("id")) continue;
                         if (Convert.ToInt32(message["id"]) != id) continue;
                         if (message.ContainsKey("error")) throw new InvalidOperationException("Codex 返回额度查询错误");
@@ -216,7 +215,7 @@ namespace CodexMeter
 
         private sealed class UiValue
         {
-            public int Percent;
+            public int RemainingPercent;
             public double Top;
             public string ResetText;
         }
@@ -249,7 +248,7 @@ namespace CodexMeter
                         int remaining;
                         if (int.TryParse(match.Groups[1].Value, out remaining) && remaining >= 0 && remaining <= 100)
                         {
-                            values.Add(new UiValue { Percent = remaining, Top = rect.Top });
+                            values.Add(new UiValue { RemainingPercent = remaining, Top = rect.Top });
                         }
                     }
                     if (name.IndexOf("重置", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -265,7 +264,7 @@ namespace CodexMeter
                 {
                     bool exists = distinct.Exists(delegate(UiValue existing)
                     {
-                        return Math.Abs(existing.Top - item.Top) < 3 && existing.Percent == item.Percent;
+                        return Math.Abs(existing.Top - item.Top) < 3 && existing.RemainingPercent == item.RemainingPercent;
                     });
                     if (!exists) distinct.Add(item);
                     if (distinct.Count >= 2) break;
@@ -302,7 +301,7 @@ namespace CodexMeter
             }
             return new RateWindow
             {
-                UsedPercent = 100 - item.Percent,
+                UsedPercent = 100 - item.RemainingPercent,
                 HasOfficialPercent = true,
                 WindowMinutes = 0,
                 ObservedAt = DateTime.Now,

@@ -47,13 +47,13 @@ namespace CloudServer
         private readonly Dictionary<string, Device> _devices = new Dictionary<string, Device>();
         private readonly List<object> _history = new List<object>();
         private readonly string _createdAt = Now();
-        private string _owner, _recovery, _lastSyncAt;
+        private string _ownerToken, _recoveryCode, _lastSyncAt;
         private object _snapshot;
 
         // Starts listening on http://127.0.0.1:port/ with the given first owner token.
         public CloudBackend(int port, string ownerToken)
         {
-            _owner = ownerToken;
+            _ownerToken = ownerToken;
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             _listener.Start();
             new Thread(Loop) { IsBackground = true, Name = "CloudServer" }.Start();
@@ -112,10 +112,10 @@ namespace CloudServer
         {
             if (method == "POST" && path == "/v1/owner/recover")
             {
-                if (_recovery == null || Text(body, "recoveryCode") != _recovery) throw new Refused(403, "恢复码无效或已使用");
+                if (_recoveryCode == null || Text(body, "recoveryCode") != _recoveryCode) throw new Refused(403, "恢复码无效或已使用");
                 return NewOwner();
             }
-            bool owner = token != null && token == _owner;
+            bool owner = token != null && token == _ownerToken;
             bool device = !owner && token != null && _devices.Values.Any(item => item.Token == token);
             if (!owner && !device) throw new Refused(401, "凭据无效或已失效");
             if (method == "GET" && path == "/v1/snapshot")
@@ -166,9 +166,9 @@ namespace CloudServer
 
         private Dictionary<string, object> NewOwner()
         {
-            _owner = Secret("own_");
-            _recovery = Secret("rec_");
-            return new Dictionary<string, object> { { "token", _owner }, { "recoveryCode", _recovery } };
+            _ownerToken = Secret("own_");
+            _recoveryCode = Secret("rec_");
+            return new Dictionary<string, object> { { "token", _ownerToken }, { "recoveryCode", _recoveryCode } };
         }
 
         private object[] Devices()

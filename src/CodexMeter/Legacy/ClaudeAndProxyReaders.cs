@@ -92,9 +92,9 @@ namespace CodexMeter
                     catch (InvalidOperationException) { continue; }
                     if (map == null) continue;
                     var ts = ReadTimestamp(map, "timestamp") ?? ReadTimestamp(map, "created_at") ?? DateTime.Now;
-                    var sid = ReadString(map, "sessionId");
-                    if (string.IsNullOrEmpty(sid)) sid = ReadString(map, "session_id");
-                    if (!string.IsNullOrEmpty(sid)) session.Id = "claude-" + sid;
+                    var sessionId = ReadString(map, "sessionId");
+                    if (string.IsNullOrEmpty(sessionId)) sessionId = ReadString(map, "session_id");
+                    if (!string.IsNullOrEmpty(sessionId)) session.Id = "claude-" + sessionId;
                     var cwd = ReadString(map, "cwd");
                     if (!string.IsNullOrWhiteSpace(cwd))
                         session.ProjectName = Path.GetFileName(cwd.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));

@@ -94,27 +94,27 @@ namespace CodexMeter
 
             AgentUsage codex = _data.Agents.FirstOrDefault(item => string.Equals(item.Agent, "Codex", StringComparison.CurrentCultureIgnoreCase));
             AgentUsage claude = _data.Agents.FirstOrDefault(item => string.Equals(item.Agent, "Claude Code", StringComparison.CurrentCultureIgnoreCase));
-            Border first = Card(new Thickness(0, 22, 0, 0));
-            first.Padding = new Thickness(20);
-            StackPanel firstStack = new StackPanel();
-            firstStack.Children.Add(SectionTitle("Codex"));
-            firstStack.Children.Add(Setting("接入状态", "已接入，可稳定读取本机 Codex 用量记录"));
-            firstStack.Children.Add(Setting("本机记录", codex == null ? "暂未发现" : codex.SessionCount + " 次会话，累计 " + Number(codex.Total.Total) + " Token"));
-            firstStack.Children.Add(Setting("今日消耗", codex == null ? "0 Token" : Number(codex.Today.Total) + " Token"));
-            firstStack.Children.Add(Hint("Codex 是当前主数据源；套餐剩余额度仍以 Codex 官方页面为准。"));
-            first.Child = firstStack;
-            panel.Children.Add(first);
+            Border codexCard = Card(new Thickness(0, 22, 0, 0));
+            codexCard.Padding = new Thickness(20);
+            StackPanel codexStack = new StackPanel();
+            codexStack.Children.Add(SectionTitle("Codex"));
+            codexStack.Children.Add(Setting("接入状态", "已接入，可稳定读取本机 Codex 用量记录"));
+            codexStack.Children.Add(Setting("本机记录", codex == null ? "暂未发现" : codex.SessionCount + " 次会话，累计 " + Number(codex.Total.Total) + " Token"));
+            codexStack.Children.Add(Setting("今日消耗", codex == null ? "0 Token" : Number(codex.Today.Total) + " Token"));
+            codexStack.Children.Add(Hint("Codex 是当前主数据源；套餐剩余额度仍以 Codex 官方页面为准。"));
+            codexCard.Child = codexStack;
+            panel.Children.Add(codexCard);
 
-            Border second = Card(new Thickness(0, 18, 0, 0));
-            second.Padding = new Thickness(20);
-            StackPanel secondStack = new StackPanel();
-            secondStack.Children.Add(SectionTitle("Claude Code"));
-            secondStack.Children.Add(Setting("接入状态", claude == null ? "已内置检测，等待本机产生可读取记录" : "已检测到本机记录"));
-            secondStack.Children.Add(Setting("本机记录", claude == null ? "暂未发现" : claude.SessionCount + " 次会话，累计 " + Number(claude.Total.Total) + " Token"));
-            secondStack.Children.Add(Setting("显示规则", "一旦读取到 Claude Code 用量，会出现在 Agent 排行、会话明细和云端同步快照里"));
-            secondStack.Children.Add(Hint("不同工具的日志格式可能变化；接入结果需要以真实本机记录验证。"));
-            second.Child = secondStack;
-            panel.Children.Add(second);
+            Border claudeCard = Card(new Thickness(0, 18, 0, 0));
+            claudeCard.Padding = new Thickness(20);
+            StackPanel claudeStack = new StackPanel();
+            claudeStack.Children.Add(SectionTitle("Claude Code"));
+            claudeStack.Children.Add(Setting("接入状态", claude == null ? "已内置检测，等待本机产生可读取记录" : "已检测到本机记录"));
+            claudeStack.Children.Add(Setting("本机记录", claude == null ? "暂未发现" : claude.SessionCount + " 次会话，累计 " + Number(claude.Total.Total) + " Token"));
+            claudeStack.Children.Add(Setting("显示规则", "一旦读取到 Claude Code 用量，会出现在 Agent 排行、会话明细和云端同步快照里"));
+            claudeStack.Children.Add(Hint("不同工具的日志格式可能变化；接入结果需要以真实本机记录验证。"));
+            claudeCard.Child = claudeStack;
+            panel.Children.Add(claudeCard);
 
             Border planned = Card(new Thickness(0, 18, 0, 0));
             planned.Padding = new Thickness(20);
@@ -127,10 +127,10 @@ namespace CodexMeter
             planned.Child = plannedStack;
             panel.Children.Add(planned);
 
-            Border rows = Card(new Thickness(0, 18, 0, 0));
-            rows.Padding = new Thickness(20);
-            rows.Child = Agents();
-            panel.Children.Add(rows);
+            Border agentsCard = Card(new Thickness(0, 18, 0, 0));
+            agentsCard.Padding = new Thickness(20);
+            agentsCard.Child = Agents();
+            panel.Children.Add(agentsCard);
             return scroll;
         }
     }
