@@ -113,8 +113,8 @@ namespace CodexMeter
             Grid lower = new Grid { Margin = new Thickness(0, 18, 0, 0) }; lower.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) }); lower.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
             Border projects = Card(new Thickness(0, 0, 9, 0)); projects.Padding = new Thickness(20); projects.Child = Projects(); lower.Children.Add(projects);
             Border limits = Card(new Thickness(9, 0, 0, 0)); limits.Padding = new Thickness(20); limits.Child = Limits(); Grid.SetColumn(limits, 1); lower.Children.Add(limits); panel.Children.Add(lower);
-            Border tokenRows = Card(new Thickness(0, 18, 0, 0)); tokenRows.Padding = new Thickness(20); StackPanel rows = new StackPanel(); rows.Children.Add(SectionTitle("最近的 Agent 会话")); rows.Children.Add(Hint("每一行代表一次独立对话，同一文件夹可以有多次对话。"));
-            foreach (SessionUsage session in _data.Sessions.Take(5)) rows.Children.Add(SessionRow(session)); if (_data.Sessions.Count == 0) rows.Children.Add(Empty("未发现 Codex Token 统计")); tokenRows.Child = rows; panel.Children.Add(tokenRows);
+            Border recentSessions = Card(new Thickness(0, 18, 0, 0)); recentSessions.Padding = new Thickness(20); StackPanel rows = new StackPanel(); rows.Children.Add(SectionTitle("最近的 Agent 会话")); rows.Children.Add(Hint("每一行代表一次独立对话，同一文件夹可以有多次对话。"));
+            foreach (SessionUsage session in _data.Sessions.Take(5)) rows.Children.Add(SessionRow(session)); if (_data.Sessions.Count == 0) rows.Children.Add(Empty("未发现 Codex Token 统计")); recentSessions.Child = rows; panel.Children.Add(recentSessions);
             return scroll;
         }
 
@@ -300,13 +300,12 @@ namespace CodexMeter
             bool hasCodexPercent = used > 0;
             bool hasWindowUsage = window != null && window.WindowTokenUsage > 0;
             double remaining = hasCodexPercent ? Math.Max(0, 100 - used) : LocalUsageProgress(window);
-            double bar = remaining;
             StackPanel row = new StackPanel { Margin = new Thickness(0, 25, 0, 0) };
             Grid line = new Grid(); line.ColumnDefinitions.Add(new ColumnDefinition()); line.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             line.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold });
             string percentageText = hasCodexPercent ? RemainingLabel(remaining, window == null ? null : window.ResetsAt) : (hasWindowUsage ? "以 Codex 为准" : "暂无数据");
             TextBlock percentage = new TextBlock { Text = percentageText, FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap }; Grid.SetColumn(percentage, 1); line.Children.Add(percentage); row.Children.Add(line);
-            row.Children.Add(new ProgressBar { Minimum = 0, Maximum = 100, Value = bar, Height = 9, Foreground = Primary, Background = Paint("#ECEBF1"), BorderThickness = new Thickness(0), Margin = new Thickness(0, 10, 0, 8) });
+            row.Children.Add(new ProgressBar { Minimum = 0, Maximum = 100, Value = remaining, Height = 9, Foreground = Primary, Background = Paint("#ECEBF1"), BorderThickness = new Thickness(0), Margin = new Thickness(0, 10, 0, 8) });
             row.Children.Add(new TextBlock { Text = hasCodexPercent ? "剩余约 " + remaining.ToString("0") + "% · " + CodexResetText(window == null ? null : window.ResetsAt) : (hasWindowUsage ? LocalWindowLabel(window) + "已记录约 " + Number(window.WindowTokenUsage) + " Token" : "等待下一次 Codex 使用记录更新"), Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap });
             row.Children.Add(new TextBlock { Text = hasCodexPercent ? ((window != null && window.EstimatedRemainingTokens.HasValue) ? "预计剩余约 " + Number(window.EstimatedRemainingTokens.Value) + " Token（按近期消耗反推）" : "预计剩余 Token：暂无足够数据估算") : (hasWindowUsage ? "刻度条表示本地 Token 消耗，不代表套餐剩余；套餐百分比和恢复时间以 Codex 页面为准。" : "产生新的 Codex 请求后会自动更新。"), Foreground = Muted, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
             return row;
@@ -475,7 +474,7 @@ namespace CodexMeter
             automationStack.Children.Add(FeishuEditor());
             automation.Child = automationStack; panel.Children.Add(automation);
 
-            Border privacy = Card(new Thickness(0, 18, 0, 0)); privacy.Padding = new Thickness(20); StackPanel p = new StackPanel(); p.Children.Add(SectionTitle("隐私")); p.Children.Add(Setting("只读模式", "不修改任何 Codex 文件")); p.Children.Add(Setting("不会读取", "auth.json、提示词、回复正文、项目文件")); p.Children.Add(Setting("手机同步", _cloud.IsConfigured ? "已启用；同步统计数字、Agent 名称、模型名称和文件夹展示名" : "等待云端部署")); privacy.Child = p; panel.Children.Add(privacy);
+            Border privacy = Card(new Thickness(0, 18, 0, 0)); privacy.Padding = new Thickness(20); StackPanel privacyStack = new StackPanel(); privacyStack.Children.Add(SectionTitle("隐私")); privacyStack.Children.Add(Setting("只读模式", "不修改任何 Codex 文件")); privacyStack.Children.Add(Setting("不会读取", "auth.json、提示词、回复正文、项目文件")); privacyStack.Children.Add(Setting("手机同步", _cloud.IsConfigured ? "已启用；同步统计数字、Agent 名称、模型名称和文件夹展示名" : "等待云端部署")); privacy.Child = privacyStack; panel.Children.Add(privacy);
 
             Border about = Card(new Thickness(0, 18, 0, 0)); about.Padding = new Thickness(20);
             StackPanel aboutStack = new StackPanel();
@@ -537,7 +536,7 @@ namespace CodexMeter
         private static TextBlock Empty(string value) { return new TextBlock { Text = value, Foreground = Muted, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(20) }; }
         private static TextBlock CenterText(string value, double size, Brush brush, FontWeight weight) { return new TextBlock { Text = value, FontSize = size, Foreground = brush, FontWeight = weight, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }; }
         private static void Add(Grid grid, UIElement element, int column) { Grid.SetColumn(element, column); grid.Children.Add(element); }
-        private static string Number(long value) { if (value >= 100000000) { double yi = value / 100000000.0; return yi.ToString(value >= 1000000000 ? "0.0" : "0.00") + "亿"; } if (value >= 1000000) { double x = value / 1000000.0; return x.ToString(value >= 10000000 ? "0.0" : "0.00") + "百万"; } if (value >= 10000) { double w = value / 10000.0; return w.ToString(value >= 100000 ? "0.0" : "0.00") + "万"; } if (value >= 1000) return (value / 1000.0).ToString("0.0") + "千"; return value.ToString(CultureInfo.CurrentCulture); }
+        private static string Number(long value) { if (value >= 100000000) return (value / 100000000.0).ToString(value >= 1000000000 ? "0.0" : "0.00") + "亿"; if (value >= 1000000) return (value / 1000000.0).ToString(value >= 10000000 ? "0.0" : "0.00") + "百万"; if (value >= 10000) return (value / 10000.0).ToString(value >= 100000 ? "0.0" : "0.00") + "万"; if (value >= 1000) return (value / 1000.0).ToString("0.0") + "千"; return value.ToString(CultureInfo.CurrentCulture); }
         private static string ShortId(string value) { if (string.IsNullOrEmpty(value)) return "未知"; return value.Length > 6 ? value.Substring(value.Length - 6) : value; }
         private static Brush Paint(string value) { return (Brush)new BrushConverter().ConvertFromString(value); }
     }
