@@ -164,11 +164,13 @@ namespace CodexMeter
             byte[] responseBytes;
             string responseContentType;
             int statusCode;
+            string statusText;
             try
             {
                 using (HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse())
                 {
                     statusCode = (int)response.StatusCode;
+                    statusText = response.StatusDescription;
                     responseContentType = string.IsNullOrEmpty(response.ContentType) ? "application/json; charset=utf-8" : response.ContentType;
                     responseBytes = ReadAllBytes(response.GetResponseStream());
                 }
@@ -180,13 +182,14 @@ namespace CodexMeter
                 using (response)
                 {
                     statusCode = (int)response.StatusCode;
+                    statusText = response.StatusDescription;
                     responseContentType = string.IsNullOrEmpty(response.ContentType) ? "application/json; charset=utf-8" : response.ContentType;
                     responseBytes = ReadAllBytes(response.GetResponseStream());
                 }
             }
 
             TryRecordUsage(provider, request, responseBytes);
-            Reply(clientStream, statusCode, responseContentType, responseBytes);
+            Reply(clientStream, statusCode, responseContentType, responseBytes, statusText);
         }
 
         private static void TryRecordUsage(ProviderConfig provider, LocalRequest request, byte[] responseBytes)
@@ -369,9 +372,9 @@ namespace CodexMeter
             Reply(stream, status, contentType, Encoding.UTF8.GetBytes(body));
         }
 
-        private static void Reply(Stream stream, int status, string contentType, byte[] body)
+        private static void Reply(Stream stream, int status, string contentType, byte[] body, string reason = null)
         {
-            string reason = status == 200 ? "OK" : (status == 404 ? "Not Found" : (status == 400 ? "Bad Request" : "Bad Gateway"));
+            if (string.IsNullOrEmpty(reason)) reason = status == 200 ? "OK" : (status == 404 ? "Not Found" : (status == 400 ? "Bad Request" : "Bad Gateway"));
             string headers = "HTTP/1.1 " + status + " " + reason + "\r\n" +
                 "Content-Type: " + contentType + "\r\n" +
                 "Content-Length: " + body.Length + "\r\n" +

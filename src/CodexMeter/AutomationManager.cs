@@ -254,6 +254,8 @@ namespace CodexMeter
             }
             catch (Exception exception)
             {
+                WebException web = exception as WebException;
+                if (web != null && web.Response != null) web.Response.Close();
                 return "发送失败：" + exception.Message;
             }
         }

@@ -97,6 +97,8 @@ namespace CodexMeter
             catch (Exception exception)
             {
                 lock (_gate) _error = ShortError(exception);
+                WebException web = exception as WebException;
+                if (web != null && web.Response != null) web.Response.Close();
             }
             finally
             {
@@ -317,6 +319,8 @@ namespace CodexMeter
         public void Start()
         {
             if (IsRunning) return;
+            PublicUrl = null;
+            ErrorMessage = null;
             string tool = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tools", "cloudflared.exe");
             if (!File.Exists(tool))
             {
@@ -337,6 +341,7 @@ namespace CodexMeter
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
+                if (_process != null) _process.Dispose();
                 _process = Process.Start(start);
                 _running = true;
                 _monitor = new Thread(MonitorLog) { IsBackground = true, Name = "CodexMeterTunnelMonitor" };

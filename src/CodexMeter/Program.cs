@@ -70,6 +70,7 @@ namespace CodexMeter
         private void EnsureStarted()
         {
             if (_process != null && !_process.HasExited) return;
+            Stop();
             string command = FindCodexCommand();
             if (string.IsNullOrWhiteSpace(command)) throw new FileNotFoundException("未找到 codex.cmd");
             var psi = new ProcessStartInfo

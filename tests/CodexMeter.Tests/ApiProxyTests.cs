@@ -56,6 +56,7 @@ namespace CodexMeter.Tests
                         string answer = Answer(path.StartsWith("/qw") ? "qwen-plus" : "deepseek-chat");
                         if (seen.Last().Contains("\"stream\":true")) answer = "data: {\"model\":\"deepseek-chat\",\"choices\":[{\"delta\":{\"content\":\"好\"}}],\"usage\":null}\n\n"
                             + "data: " + answer + "\n\ndata: [DONE]\n\n";
+                        if (path.EndsWith("/models")) { context.Response.StatusCode = 401; answer = "{\"error\":{\"message\":\"bad key\"}}"; }
                         byte[] body = Encoding.UTF8.GetBytes(answer);
                         context.Response.ContentType = "application/json";
                         context.Response.OutputStream.Write(body, 0, body.Length);
@@ -72,6 +73,11 @@ namespace CodexMeter.Tests
                 var byHeader = Wire.Send(port, Chat, "X-Token-Provider: deepseek\r\n", Ask);
                 Assert.Equal(Answer("deepseek-chat"), byHeader.Body);
                 Assert.Equal(new[] { "/qw/v1/chat/completions Bearer sk-qw " + Ask, "/ds/v1/chat/completions Bearer sk-ds " + Ask }, seen);
+
+                // An upstream refusal goes back with its own status and reason.
+                var refused = (HttpWebResponse)Assert.Throws<WebException>(() => WebRequest.Create("http://127.0.0.1:" + port + "/v1/models").GetResponse()).Response;
+                Assert.Equal("401 Unauthorized", (int)refused.StatusCode + " " + refused.StatusDescription);
+                refused.Close();
 
                 var streamed = Wire.Send(port, Chat, "X-Token-Provider: deepseek\r\n", Ask.Replace("}]}", "}],\"stream\":true}"));
                 Assert.StartsWith("data: ", streamed.Body);
